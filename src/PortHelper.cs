@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+
+namespace SG_Flash_Updater
+{
+    /// <summary>
+    /// Gives the window's ObjectDataProvider a method that lists the available COM port names.
+    /// </summary>
+    public static class PortHelper
+    {
+        public static IEnumerable<string> GetPortNames() 
+        {
+            return SerialPort.GetPortNames().Select<string, string>(port => port);
+        }
+    }
+}
