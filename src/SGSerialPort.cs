@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 
@@ -17,6 +18,15 @@ namespace SG_Flash_Updater
         private const byte dataBits = 8;
         public const UInt16 MaxRetryAttempts = 4;
         private const UInt16 MaxRebootRetryAttemps = 20;
+
+        public SGSerialPort(string portName) : base(portName)
+        {
+            Parity = parity;
+            StopBits = stopBits;
+            DataBits = dataBits;
+            WriteTimeout = writeTimeout;
+            ReadTimeout = readTimeout;
+        }
 
         /// <summary>
         /// Writes the command, then waits for the acknowledgement text, rewriting on each read
@@ -106,6 +116,38 @@ namespace SG_Flash_Updater
         }
 
         #region error handling
+        public new void Open()
+        {
+            try
+            {
+                base.Open();
+            }
+            catch (IOException)
+            {
+                throw new SerialPortOpenException();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                throw new SerialPortUnauthorizedAccessException();
+            }
+            catch (InvalidOperationException)
+            {
+                throw new SerialPortInvalidOperationException();
+            }
+        }
+
+        public new void Close()
+        {
+            try
+            {
+                base.Close();
+            }
+            catch (IOException)
+            {
+                throw new SerialPortFailedToClose();
+            }
+        }
+
         /// <summary>
         /// Hides the base Write, so the translation only applies when called through an
         /// SGSerialPort reference.
