@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -146,13 +147,14 @@ namespace SG_Flash_Updater
         }
 
         /// <summary>
-        /// Only flags the updater; the worker stops when programFlash next checks the flag. Idle is
-        /// set back at once, re-enabling Start while the task may still be running.
+        /// Only flags the updater; the worker stops when programFlash next checks the flag, and
+        /// its completion handler sets Idle back, so Start stays disabled while the task runs.
         /// </summary>
         private void stopButtonClick(object sender, RoutedEventArgs e)
         {
             flashUpdater.cancelOperation = true; 
-            flashUpdater.Idle = true;
+            if (programmingTask == null || !programmingTask.IsBusy)
+                flashUpdater.Idle = true;
         }
 
         private void masterBrowseButtonClick(object sender, RoutedEventArgs e)
@@ -160,9 +162,9 @@ namespace SG_Flash_Updater
             OpenFileDialog fileSelector = new OpenFileDialog();
             fileSelector.DefaultExt = ".s19";
             fileSelector.Filter = "S-Record File (.s19)|*.s19";
-            // Uses the current file path as the starting folder; the dialog is given the file
-            // path, not its directory.
-            fileSelector.InitialDirectory = flashUpdater.masterFile;
+            // Starts in the folder of the current file, if there is one.
+            fileSelector.InitialDirectory = File.Exists(flashUpdater.masterFile)
+                                            ? Path.GetDirectoryName(flashUpdater.masterFile) : flashUpdater.masterFile;
 
             Nullable<bool> result = fileSelector.ShowDialog();
 
@@ -177,7 +179,8 @@ namespace SG_Flash_Updater
             OpenFileDialog fileSelector = new OpenFileDialog();
             fileSelector.DefaultExt = ".hex";
             fileSelector.Filter = "Intel Hex File (.hex)|*.hex";
-            fileSelector.InitialDirectory = flashUpdater.slaveFile;
+            fileSelector.InitialDirectory = File.Exists(flashUpdater.slaveFile)
+                                            ? Path.GetDirectoryName(flashUpdater.slaveFile) : flashUpdater.slaveFile;
 
             Nullable<bool> result = fileSelector.ShowDialog();
 

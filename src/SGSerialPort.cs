@@ -69,7 +69,7 @@ namespace SG_Flash_Updater
             ASCIIEncoding asciiEncoding = new ASCIIEncoding();
             byte[] encodedText = asciiEncoding.GetBytes(text);
             UInt16 retryCount = 0;
-            UInt16 sentBytes = 0;
+            int sentBytes = 0;
 
             retryCount = 0;
             // Compares against the character count while indexing the encoded bytes; ASCII
@@ -100,7 +100,7 @@ namespace SG_Flash_Updater
         /// Returns false only on a read timeout; closed-port and write errors still propagate to
         /// the caller.
         /// </summary>
-        private bool sendByteWithAck(byte[] sendMe, UInt16 index)
+        private bool sendByteWithAck(byte[] sendMe, int index)
         {
             try
             {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 using SG_Flash_Updater.Stubs;
 using Xunit;
 
@@ -128,6 +129,22 @@ namespace SG_Flash_Updater.Tests
 
                 Assert.Equal(2, unit.upgradeCommands);
                 Assert.Equal(masterText, unit.masterText.ToString());
+            }
+        }
+
+        [Fact]
+        public void aMasterTextOfMoreThan65535BytesIsSentWhole()
+        {
+            using (SGUnit unit = new SGUnit())
+            {
+                // The S1 record 1000 times, then the S9 record: 68012 bytes.
+                string longText = String.Concat(Enumerable.Repeat(masterText.Substring(36, 68), 1000)) + "S9030000FC\r\n";
+                File.WriteAllText(masterFile, longText);
+                FlashUpdater updater = new FlashUpdater(masterFile, String.Empty, unit.comPortName);
+
+                Assert.True(Task.Run(() => updater.programFlash()).Wait(TimeSpan.FromMinutes(1)));
+
+                Assert.Equal(longText, unit.masterText.ToString());
             }
         }
 
