@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO.Ports;
-using System.Linq;
 
 namespace SG_Flash_Updater
 {
@@ -11,7 +10,7 @@ namespace SG_Flash_Updater
     {
         public static IEnumerable<string> GetPortNames() 
         {
-            return SerialPort.GetPortNames().Select<string, string>(port => port);
+            return SerialPort.GetPortNames();
         }
     }
 }
