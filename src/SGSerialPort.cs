@@ -71,7 +71,6 @@ namespace SG_Flash_Updater
             UInt16 retryCount = 0;
             int sentBytes = 0;
 
-            retryCount = 0;
             // Compares against the character count while indexing the encoded bytes; ASCII
             // encoding gives one byte per character, so the two counts match.
             while (sentBytes != text.Length)
