@@ -138,7 +138,7 @@ namespace SG_Flash_Updater.Tests
             using (SGUnit unit = new SGUnit())
             {
                 // The S1 record 1000 times, then the S9 record: 68012 bytes.
-                string longText = String.Concat(Enumerable.Repeat(masterText.Substring(36, 68), 1000)) + "S9030000FC\r\n";
+                string longText = String.Concat(Enumerable.Repeat(masterText.Split('\n')[1] + "\n", 1000)) + "S9030000FC\r\n";
                 File.WriteAllText(masterFile, longText);
                 FlashUpdater updater = new FlashUpdater(masterFile, String.Empty, unit.comPortName);
 
